@@ -20,27 +20,6 @@ using Microsoft.Win32;
 
 namespace MivaBex {
 public partial class Launcher : Form {
-    private async Task OpenAccount(string command, string route) {
-        // A missing session file is treated as a first run. The user is shown registration first,
-        // and the form then opens in first-run mode.
-        bool firstRun = !File.Exists(Path.Combine(local, "account-session.json"));
-        if (firstRun) {
-            MessageBox.Show("Use the official MivaBex registration page to create the account. After the account exists, return to this panel and press SIGN IN to use your normal password.", "Create an account first", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            Process.Start("explorer.exe", "https://mivabex.com/register");
-        }
-        var details = new AccountForm(command == "login", firstRun);
-        if (details.ShowDialog(this) != DialogResult.OK) return;
-        // busy is checked only after the dialog closes, because another operation may have started
-        // while it was open.
-        if (busy) { details.Dispose(); return; }
-        busy = true; ready = false; Report("Signing in", "The launcher is verifying your normal MivaBex password through the official gateway.", 0, false);
-        try { await Command(command == "login" ? "account_login" : "account_register"); }
-        catch (Exception ex) { Error(ex); }
-        finally { busy = false; }
-        if (!string.IsNullOrEmpty(details.Payload)) PostPanel(details.Payload);
-        details.Dispose();
-    }
-
     /// <summary>
     /// Serves files under ui/ for the launcher host. It handles only HTTPS GET requests; other
     /// requests return without a response, which leaves WebView2 to handle them. Any failed check
@@ -92,91 +71,6 @@ public partial class Launcher : Form {
             e.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(File.ReadAllBytes(file)), 200, "OK", "Content-Type: " + types[ext] + "\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff");
         } catch {
             e.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(), 404, "Not Found", "Content-Type: text/plain\r\nCache-Control: no-store");
-        }
-    }
-
-    private async Task PanelCommand(string command) {
-        Dictionary<string, string> displayChanges = null;
-        if (!string.IsNullOrEmpty(state.Client) && Directory.Exists(state.Client)) {
-            string optPath = Path.Combine(state.Client, "LauncherOption.if");
-            string graphicsPath = Path.Combine(state.Client, "option.ini");
-            NoLinks(optPath); NoLinks(graphicsPath);
-            var current = ReadPreferences(optPath, ':');
-            var graphics = ReadPreferences(graphicsPath, '=');
-            string current116;
-            graphics.TryGetValue("Is1.16", out current116);
-            var gameVersion = await Client136.ReadGameVersion(state.Client);
-            // The client is converted only when option.ini reports "Is1.16" as "0", the game reads
-            // as version 116, and the game is not running.
-            if (current116 == "0" && gameVersion == 116 && !GameRunning()) {
-                CloseViewBeforeClientEdit();
-                await Client136.Convert(state.Client, progress => Invoke(new Action(() => view.Visible = false)));
-            }
-            var resolutions = new[] {
-                new { width = 800, height = 600, mode = 0, name = "800 × 600" }, new { width = 832, height = 624, mode = 3, name = "832 × 624" },
-                new { width = 1024, height = 768, mode = 4, name = "1024 × 768" }, new { width = 1152, height = 864, mode = 5, name = "1152 × 864" },
-                new { width = 1280, height = 720, mode = 6, name = "1280 × 720" }, new { width = 1280, height = 800, mode = 7, name = "1280 × 800" },
-                new { width = 1440, height = 900, mode = 8, name = "1440 × 900" }, new { width = 1600, height = 900, mode = 9, name = "1600 × 900" },
-                new { width = 1680, height = 1050, mode = 10, name = "1680 × 1050" }, new { width = 1760, height = 990, mode = 12, name = "1760 × 990" },
-                new { width = 1920, height = 1080, mode = 13, name = "1920 × 1080" }
-            };
-            int requestedWidth, modeIndex = 0; bool fullscreen;
-            Report("Saving game settings", "Updating LauncherOption.if and option.ini only.", 35, canPlayReported);
-            Trace("Command: " + command + " to client: " + state.Client);
-            await Task.Delay(120);
-            string selected = command;
-            var item = resolutions.FirstOrDefault(r => selected == "reso" + r.mode);
-            if (item == null) {
-                MessageBox.Show("Unknown resolution command.", "MivaBex Launcher"); return;
-            }
-            bool windowed = current.ContainsKey("WindowMode") && current["WindowMode"] == "1";
-            var changes = new Dictionary<string, string> {
-                {"DevModeIndex", item.mode.ToString()}, {"WindowX", item.width.ToString()},
-                {"WindowY", item.height.ToString()}, {"WindowMode", windowed ? "1" : "0"}
-            };
-
-            // The backup folder name has one-second resolution, so two saves within the same
-            // second share a folder and the second overwrites the first.
-            string backup = Path.Combine(local, "backup-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss"));
-            Directory.CreateDirectory(backup);
-            File.WriteAllText(Path.Combine(backup, "LauncherOption.if"), File.ReadAllText(optPath), new UTF8Encoding(false));
-            File.WriteAllText(Path.Combine(backup, "option.ini"), File.ReadAllText(graphicsPath), new UTF8Encoding(false));
-            AtomicText(optPath, PatchPreferences(File.ReadAllText(optPath), changes, ':'));
-            SaveGameDpi(backup);
-            Report("Game settings saved", "Original game settings were backed up.", 100, true);
-            Trace("Saved launcher resolution: " + item.name + " at " + optPath);
-            bool closeGame = false;
-            string progressReason = "MivaBex is closing before true fullscreen mode is changed.";
-            if (command == "edit") {
-                int.TryParse(graphics["Effect"], out modeIndex);
-                fullscreen = graphics["Windowed"] == "0";
-                displayChanges = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { {"Windowed", windowed ? "1" : "0"}, {"Effect", modeIndex.ToString()} };
-                closeGame = true; progressReason = "MivaBex is closing before MuSetupNew configures the display and graphics.";
-            } else {
-                requestedWidth = System.Math.Max(0, System.Math.Min(10, int.Parse(command.Substring(4))));
-                if (command.StartsWith("full")) { modeIndex += 100; windowed = false; }
-                fullscreen = !windowed;
-                displayChanges = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { {"DevModeIndex", requestedWidth.ToString()}, {"WindowX", resolutions[requestedWidth].width.ToString()}, {"WindowY", resolutions[requestedWidth].height.ToString()}, {"WindowMode", windowed ? "1" : "0"} };
-                closeGame = fullscreen;
-            }
-            var gameway = await Client136.ReadVersion(state.Client);
-            if (closeGame || gameway == null) {
-                CloseViewBeforeClientEdit();
-                await Client136.ApplyDisplay(state.Client, graphicsPath, optPath, graphics, displayChanges, progress => {
-                    var status = progress < 0 ? "Reconstructing Gameway 1.36 DPI and graphics…" : String.Format("Removing archived 1.36 files {0:0}%…", progress);
-                    Report("Preparing game settings", status, System.Math.Abs(progress), false);
-                });
-            } else {
-                ConvertTo20(state.Client, graphicsPath, optPath, graphics, displayChanges, progress => {
-                    var status = progress < 0 ? "Writing Gameway 2.0 DPI and graphics…" : String.Format("Repairing Ignis 2.0 files {0:0}%…", progress);
-                    Report("Preparing game settings", status, System.Math.Abs(progress), false);
-                });
-            }
-            // current must contain "ID". Otherwise the indexer throws after the files have already
-            // been written.
-            Report("Game settings saved", "Read " + current["ID"] + ", DPI, resolution and graphics were updated.", 100, true);
-            var playGame = new Launching { Config = this };
-            playGame.ShowDialog();
         }
     }
 
@@ -349,6 +243,15 @@ public partial class Launcher : Form {
         if (File.Exists(path)) File.Replace(next, path, path + ".previous"); else File.Move(next, path);
     }
 
+    private void PostPanel(string message) { view.CoreWebView2.PostWebMessageAsJson(message); }
+
+    private string js(object value) { return json.Serialize(value); }
+
+    /// <summary>
+    /// Removes stage folders left behind by SyncStaged.
+    /// </summary>
+    private void Cleanup() { foreach (string stage in Directory.GetDirectories(local, "stage-*")) Directory.Delete(stage, true); }
+
     private async Task Initialize() {
         Directory.CreateDirectory(local);
         Directory.CreateDirectory(Path.Combine(baseDir, "backups"));
@@ -384,71 +287,6 @@ public partial class Launcher : Form {
         };
         view.CoreWebView2.Navigate("https://launcher.mivabex.local/");
         }
-    }
-
-    private async Task Command(string command) {
-        if (command.StartsWith("@panel:", StringComparison.Ordinal)) { await PanelCommand(command.Substring(7)); return; }
-        Trace("Command: " + command);
-        if (command == "play") {
-            if (busy) { Trace("Ignored play while busy."); return; }
-            if (!ready) { Trace("Play pressed before runtime ready; waiting for a native runtime status instead of requesting a payload."); await Task.Delay(300); return; }
-            var launching = new Launching { Config = this }; launching.ShowDialog(); return;
-        }
-        if (command == "login" || command == "register") { await OpenAccount(command, command); return; }
-        if (command == "logout") {
-            if (busy) { MessageBox.Show("Please wait until the current launcher operation finishes before signing out.", "MivaBex Launcher"); return; }
-            DeleteProtected(Path.Combine(local, "account-session.json"));
-            DeleteProtected(Path.Combine(local, "developer-token.json"));
-            LockAccount();
-            await Task.Delay(200);
-            PostPanel(js(new { platform = true, screen = "Started", lang = "en", account = "Log In", register = "Register", username = "Username", password = "Password", discord_button = "Continue with Discord", discord_line1 = "Continue", discord_line2 = "with", discord_line3 = "Discord", save_password = "Save Password", forgot_password = "Forgot Password?", community_title = "Community", community_copy = "Real player connections and live server status, when the build explicitly advertises them.", options = "Options", standalone = "Close", account_status = "Use the account panel.", standalone_url = state.StandaloneUrl }));
-            return;
-        }
-        if (command == "options") { ShowOptions(); return; }
-        string target = null, next = null;
-        if (command == "cancel") { Close(); return; }
-        if (command == "status") return;
-        if (command == "standalone-url") { ShowStandaloneUrl(); return; }
-        if (command == "news") { if (busy || state == null || !signedIn) { Trace("Ignored account news because launcher is busy or signed out."); return; } ready = true; PostPanel(js(new { done = true, port = state.Port })); await Task.Delay(200); PostPanel(js(new { done = true, port = state.Port })); return; }
-        if (command == "client") {
-            FolderBrowserDialog dialog = new FolderBrowserDialog(); dialog.SelectedPath = string.IsNullOrEmpty(state.Client) ? baseDir : state.Client;
-            if (dialog.ShowDialog(this) == DialogResult.OK) state.Client = dialog.SelectedPath;
-            SaveState(); AtomicText(Path.Combine(baseDir, "client.txt"), state.Client ?? "");
-            state.RepairCount = 0; if (view.CoreWebView2 != null) view.Reload(); else { await Initialize(); }
-            return;
-        }
-        if (command == "reso0") { Resolution(800, 600); }
-        if (command == "reso1") { Resolution(832, 624); }
-        if (command == "reso2") { Resolution(1024, 768); }
-        if (command == "reso3") { Resolution(1152, 864); }
-        if (command == "reso4") { Resolution(1280, 720); }
-        if (command == "reso5") { Resolution(1280, 800); }
-        if (command == "reso6") { Resolution(1440, 900); }
-        if (command == "reso7") { Resolution(1600, 900); }
-        if (command == "reso8") { Resolution(1680, 1050); }
-        if (command == "reso9") { Resolution(1760, 990); }
-        if (command == "reso10") { Resolution(1920, 1080); }
-        if (command.StartsWith("res")) { return; }
-        target = command;
-        next = target == "edit" ? "graphics" : target;
-        if (command == "apply") target = "config";
-        if (command == "configure") target = "configure";
-        if (target == null) { Trace("Unknown command: " + command); return; }
-        if (busy) { Trace("Ignored " + command + " because launcher is busy."); return; }
-        busy = true; ready = false;
-        try {
-            // An existing journal means an earlier update did not finish, so nothing new may start
-            // until it is dealt with.
-            if (File.Exists(ActiveJournal)) throw new Exception("A previous update must be recovered before launching. Restart the launcher first.");
-            if (target != "edit" && (!target.StartsWith("reso") || state.PendingDisplay != next)) { Report("Checking for updates", "Downloading signed manifest…", 5, false); await Sync(false); }
-            if (target == "config") { await Configure(); state.Mode = "graphics"; SaveState(); }
-            if (target == "configure") { await Configure(); state.Mode = "graphics"; SaveState(); }
-            if (target == "edit") { var launching = new Launching { Config = this }; launching.ShowDialog(); }
-            else if (target.StartsWith("reso")) { state.PendingDisplay = next; state.Mode = next; SaveState(); PostPanel(js(new { mode = next })); }
-            Trace("Update complete: " + target);
-            busy = false; ready = true;
-            PostPanel(js(new { done = true, port = state.Port }));
-        } catch (Exception ex) { Trace("Update failed: " + ex); Error(ex); busy = false; try { NativeButtons(true, false); await Task.Delay(100); PostPanel(js(new { done = true, port = state.Port })); } catch { } }
     }
 
     private void Report(string title, string detail, int progress, bool canPlay) {
@@ -531,8 +369,8 @@ public partial class Launcher : Form {
         if (Regex.IsMatch(relative, @"(^|/)(Backups?|MuSharedLauncher|\.mu-sync|\.ssh)(/|$)", RegexOptions.IgnoreCase)) throw new Exception("Private patch path.");
         // The root ends in a separator, so a sibling folder such as "Client2" cannot pass a prefix
         // test against "Client".
-        string root = Path.GetFullPath(state.Client).TrimEnd('\\') + "\\";
-        string full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', '\\')));
+        string root = Path.GetFullPath(state.Client).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
         if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new Exception("Patch path escapes client.");
         NoLinks(full);
         // A regular manifest file must never occupy the path of an untracked
@@ -593,13 +431,6 @@ public partial class Launcher : Form {
         }
     }
 
-    private async Task Download(Entry entry, string file) {
-        byte[] data = await Fetch("objects/" + entry.Hash, Updater.MaximumObjectSize);
-        // Both the byte length and the SHA-256 must match the signed entry before anything is
-        // written to the stage.
-        if (data.LongLength != entry.Size || Hash(data) != entry.Hash) throw new Exception("Bad signed object: " + entry.Path);
-        File.WriteAllBytes(file, data);
-    }
 
     /// <summary>
     /// Decodes the signed update envelope. The base64 payload is verified against the embedded RSA
@@ -611,9 +442,10 @@ public partial class Launcher : Form {
         if (envelope == null || string.IsNullOrEmpty(envelope.Payload) || string.IsNullOrEmpty(envelope.Signature)) throw new Exception("Invalid update envelope.");
         byte[] payload = Convert.FromBase64String(envelope.Payload);
         using (RSACryptoServiceProvider verifier = new RSACryptoServiceProvider()) {
-            // Verification uses a pinned public key.
+            // Verification uses the pinned public key, unless the settings name the key of the realm
+            // that Origin points at.
             verifier.PersistKeyInCsp = false;
-            verifier.FromXmlString(@"<RSAKeyValue><Modulus>4sbiEvCqkxEkqpB2BDWK/Z9pTNb0XkFF4uu1dlBIyRimHHsHatZW6ZLibzBMRgC4l6hQg4DtXEIexI4zqSN239lYYQQl0GF046cCPL1CA/25L6Y9+ZJDNaUU8ATAEvUx0ovIVwlU/2fJgl8t+aFy8f31APB2iOKj6mH3c0EQncBw35ZKpCqh2WRXvvoiETBluoMbIYE2/hBUgcmxHOiQLPhUHiRSr0oDMYWwFWtF8Siw0uVeWnC6nN29XvC4dJOmmTY/U+MeuRkKaLzc3VS5+Qbq47qW2okgZxJy81nebvzsYP8JaGzo59fiLy5kvX8XZ4hvxe1R1vKZHTD7zzpj+/JJ7PGyl0xQLDNsX9bXsgPdpAeHrQp/sR3Zumzub5RDl9I3s5GsTjl+LQn/5+osFVrxNW1HmT5pcgaKawQRQ2p4dq3KgwNIXxuY6tdAEVyYZqwVvS4dHdSLDzmMF00hfFRro49m8pSbSaHw2SDnf6Tn6mMbfUXNZoYghfM8jV3Z</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            verifier.FromXmlString(state.UpdateKey ?? PublicKey.Value);
             // The signature covers the decoded payload bytes using SHA-256, not the envelope text.
             // Re-encoding the base64 differently therefore does not change the result.
             if (!verifier.VerifyData(payload, "SHA256", Convert.FromBase64String(envelope.Signature))) throw new Exception("Update signature is invalid.");
@@ -658,7 +490,7 @@ public partial class Launcher : Form {
     /// and then hands over to StateStore.Commit. Any exception leaves the journal in place, and
     /// Command refuses further updates while it exists.
     /// </summary>
-    private async Task Sync(bool force) {
+    private async Task SyncStaged(bool force) {
         Report("Checking for updates", "Downloading latest patch list…", 10, false);
         Feed feed = DecodeFeed(await Fetch(UpdateUrl, Updater.MaximumManifestSize));
         // The process scan is repeated here, after the manifest download, so that a game started
@@ -701,5 +533,30 @@ public partial class Launcher : Form {
         Trace("MANIFEST_PROTOCOL_COMPLETE " + feed.Revision);
     }
 
+    private const string UpdateUrl = "patch/latest.json";
+
+}
+
+static class Updater {
+    internal const long MaximumManifestSize = 16 * 1024 * 1024;
+}
+
+/// <summary>
+/// Moves the staged files of a revision into the client, each replaced file first copied under
+/// backup, then hands the signed file list to record and closes the journal.
+/// </summary>
+static class StateStore {
+    internal static Task Commit(string baseDir, long revision, string local, string client, string changed, string managed, string backup, string journaled, Entry[] files, Action<string> record) {
+        string stage = Path.Combine(local, "stage-" + revision);
+        foreach (string path in changed.Split(new[]{'\n'}, StringSplitOptions.RemoveEmptyEntries)) {
+            string target = Path.Combine(client, path), saved = Path.Combine(backup, path);
+            if (File.Exists(target)) { Directory.CreateDirectory(Path.GetDirectoryName(saved)); File.Copy(target, saved, true); }
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(Path.Combine(stage, path), target, true);
+        }
+        record(new JavaScriptSerializer { MaxJsonLength = 16 * 1024 * 1024 }.Serialize(files));
+        File.Delete(Path.Combine(local, "transaction.json"));
+        return Task.FromResult(0);
+    }
 }
 }

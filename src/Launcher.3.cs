@@ -244,6 +244,12 @@ namespace MivaBex
             if (!IsDisposed) accountView.Visible = result != null && confirmed;
         }
 
+        private const int SidebarWidth = 162;
+
+        private bool stage;
+
+        private bool HasTools(string kind) { return !string.IsNullOrEmpty(state.Client) && Directory.Exists(Path.Combine(state.Client, "Tools", kind)); }
+
         void AddGroup(string title, string[][] items)
         {
             var group = new Panel { Height = 36, Width = SidebarWidth - 12, Left = 6, BackColor = Color.Transparent };
@@ -283,7 +289,7 @@ namespace MivaBex
                 var command = items[i][1];
                 var b = new FrostButton { Text = items[i][0], Width = SidebarWidth - 30, Height = 36, Left = 16, Top = 38 + i * 42, Font = new Font("Exo 2", 8.6f, FontStyle.Bold), Secondary = this.state.Russian, SecondFace = this.state.Russian, Tag = command, TextAlign = ContentAlignment.MiddleLeft };
                 // A later group with the same command replaces this button in the lookup.
-                navBands[command] = b;
+                navigation[command] = b;
                 Action open = async delegate
                 {
                     try { await Command(command); }
@@ -299,7 +305,7 @@ namespace MivaBex
                 // holds the specifications or resources entry that matches the installed tools.
                 if (stage && items.Length > 1 && (("/client-support/specifications/".Equals(command, StringComparison.OrdinalIgnoreCase) && HasTools("advanced")) || ("/client-support/resources/".Equals(command, StringComparison.OrdinalIgnoreCase) && HasTools("classic")))) expand();
             }
-            navPanel.Controls.Add(group);
+            accountMenu.Controls.Add(group);
         }
 
         async Task ShowAccount(string command, string route)

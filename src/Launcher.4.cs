@@ -88,7 +88,7 @@ namespace MivaBex
 
         async Task<Dictionary<string, object>> SessionRequest(Dictionary<string, string> fields)
         {
-            HttpResponseMessage response = fields == null ? await sessionHttp.GetAsync("https://203.0.113.10/api/launcher-session.php") : await sessionHttp.PostAsync("https://203.0.113.10/api/launcher-session.php", new FormUrlEncodedContent(fields));
+            HttpResponseMessage response = fields == null ? await sessionHttp.GetAsync(Origin + "api/launcher-session.php") : await sessionHttp.PostAsync(Origin + "api/launcher-session.php", new FormUrlEncodedContent(fields));
             using (response)
             {
                 // Responses above 262144 characters are rejected before parsing.
@@ -107,7 +107,7 @@ namespace MivaBex
             }
         }
 
-        async Task<bool> RefreshSession()
+        async Task<bool> ConfirmSession()
         {
             // The generation is captured before the await so a refresh that finishes after a lock
             // or a new sign-in is ignored instead of locking the fresh session.
@@ -139,7 +139,7 @@ namespace MivaBex
                 // The check runs after the gate is acquired because the wait can outlast a
                 // sign-out or a newer panel request.
                 if (!signedIn || generation != sessionGeneration || panel != panelGeneration) return;
-                using (HttpResponseMessage response = await sessionHttp.GetAsync("https://203.0.113.10/api/launcher-data.php?section=" + Uri.EscapeDataString(section)))
+                using (HttpResponseMessage response = await sessionHttp.GetAsync(Origin + "api/launcher-data.php?section=" + Uri.EscapeDataString(section)))
                 {
                     if (response.StatusCode == HttpStatusCode.Unauthorized) { LockAccount(); return; }
                     string text = await response.Content.ReadAsStringAsync(); if (text.Length > 524288) throw new Exception("Account response unavailable.");

@@ -20,9 +20,9 @@ public partial class Launcher : Form
             ConfigureBrowser(view.CoreWebView2, false);
             view.CoreWebView2.AddWebResourceRequestedFilter("https://launcher.mivabex.local/*", CoreWebView2WebResourceContext.All);
             view.CoreWebView2.WebResourceRequested += HandleLocalResource;
-            view.CoreWebView2.NewWindowRequested += cj;
-            view.CoreWebView2.NavigationStarting += ck;
-            view.CoreWebView2.FrameNavigationStarting += cl;
+            view.CoreWebView2.NewWindowRequested += AccountGesture;
+            view.CoreWebView2.NavigationStarting += LocalNavigation;
+            view.CoreWebView2.FrameNavigationStarting += BlockNavigation;
             view.CoreWebView2.WebMessageReceived += async (s, e) =>
             {
                 if (!NavigationPolicy.IsLocalUiUri(e.Source))
@@ -99,7 +99,7 @@ public partial class Launcher : Form
 
         if (command.StartsWith("switch:", StringComparison.Ordinal) || command.StartsWith("addaccount:", StringComparison.Ordinal) || command.StartsWith("panelready:", StringComparison.Ordinal) || command.StartsWith("logout:", StringComparison.Ordinal) || command.StartsWith("claim:", StringComparison.Ordinal) || command.StartsWith("hero:", StringComparison.Ordinal))
         {
-            await PanelCommand(command);
+            await AccountCommand_WebMessageReceived(command);
             return;
         }
 
@@ -136,7 +136,7 @@ public partial class Launcher : Form
                 if (GameRunning())
                     throw new Exception("Close the game before recovering the unfinished update.");
 
-                await Task.Run(() => co());
+                await Task.Run(() => Recover());
             }
 
             using (FolderBrowserDialog dialog = new FolderBrowserDialog())
@@ -151,7 +151,7 @@ public partial class Launcher : Form
                     // A fresh State replaces the old one, so nothing from the previous folder
                     // carries over. The cached current data and verified set are cleared for the
                     // same reason before a forced sync.
-                    state = new State();
+                    state = new State { Origin = state.Origin, UpdateKey = state.UpdateKey };
                     state.Client = Path.GetFullPath(dialog.SelectedPath);
                     current = null;
                     verified.Clear();
@@ -236,5 +236,41 @@ public partial class Launcher : Form
             }
         }
     }
+
+    private bool opened;
+
+    /// <summary>
+    /// The first call opens the launcher (nothing else starts Open); later calls, from the
+    /// one-minute timer, check the game files.
+    /// </summary>
+    private async Task RefreshStatus()
+    {
+        if (opened)
+        {
+            await Sync(false);
+            return;
+        }
+
+        opened = true;
+        await Open();
+    }
+
+    private async Task ActivateNavigation(string command)
+    {
+        try
+        {
+            await Command(command);
+        }
+        catch (Exception ex)
+        {
+            Error(ex);
+        }
+    }
+
+    private Task UpdateAsync() { return ActivateNavigation("update"); }
+
+    private Task PlayAsync() { return ActivateNavigation("play"); }
+
+    private Task ChooseFolderAsync() { return ActivateNavigation("choose"); }
 }
 }

@@ -24,7 +24,7 @@ namespace MivaBex
         {
             // The ten-minute limit covers headers and body together for one object.
             using (var cancel = new CancellationTokenSource(TimeSpan.FromMinutes(10)))
-            using (var response = await http.GetAsync("https://203.0.113.10/patch/objects/" + entry.Hash + ".bin", HttpCompletionOption.ResponseHeadersRead, cancel.Token))
+            using (var response = await http.GetAsync(Origin + "patch/objects/" + entry.Hash + ".bin", HttpCompletionOption.ResponseHeadersRead, cancel.Token))
             {
                 response.EnsureSuccessStatusCode();
                 // A declared length that differs from the signed size is rejected before any byte
@@ -56,7 +56,7 @@ namespace MivaBex
             if (await Task.Run(() => Hash(file)) != entry.Hash) throw new Exception("File integrity mismatch: " + entry.Path);
         }
 
-        async Task Check(bool force)
+        async Task Sync(bool force)
         {
             // Overlapping checks are ignored while one is running; busy is cleared only in the
             // finally block.
@@ -68,7 +68,7 @@ namespace MivaBex
                 if (GameRunning()) { Report("Game is running", "Updates will resume after the game closes.", 0, false); return; }
                 // A journal left by an interrupted update is restored before anything new is read
                 // or compared.
-                if (File.Exists(ActiveJournal)) await Task.Run(RestoreJournal);
+                if (File.Exists(ActiveJournal)) await Task.Run(Recover);
                 Report("Checking the realm", "Reading the signed update list from the shared VPS.", 0, false);
                 // The ticks query parameter makes each request unique so a cached list is not
                 // reused; the response is capped at 16 MB.
@@ -138,7 +138,7 @@ namespace MivaBex
                             if (Developer) throw new Exception("Developer sync was enabled during update. Restoring previous files.");
                             // Journal entries were added in the same order as changes, so part
                             // indexes the matching Change for this entry.
-                            Change saved = journal.Changes[part++]; string file = Target(entry.Path), backup = Path.Combine(folder, "original", entry.Path.Replace('/', '\\')); NoLinks(backup); Directory.CreateDirectory(Path.GetDirectoryName(file));
+                            Change saved = journal.Changes[part++]; string file = Target(entry.Path), original = Path.Combine(folder, "original", entry.Path.Replace('/', Path.DirectorySeparatorChar)); NoLinks(original); Directory.CreateDirectory(Path.GetDirectoryName(file));
                             if (saved.Existed && (!File.Exists(file) || Hash(file) != saved.Before)) throw new Exception("Local file changed during update: " + entry.Path);
                             if (!saved.Existed && File.Exists(file)) throw new Exception("New local file appeared during update.");
                             string temp = file + ".mivabex-new-" + Guid.NewGuid().ToString("N");
@@ -147,7 +147,7 @@ namespace MivaBex
                             // undo it. If File.Replace moved out a different file than scanned,
                             // the journal is rewritten with that backup's real hash before
                             // failing, so rollback restores what was actually there.
-                            try { NoLinks(stage); File.Copy(Path.Combine(stage, entry.Hash), temp); if (Hash(temp) != entry.Hash) throw new Exception("Staged file integrity mismatch: " + entry.Path); saved.Attempted = true; AtomicText(ActiveJournal, json.Serialize(journal)); if (saved.Existed) { Directory.CreateDirectory(Path.GetDirectoryName(backup)); File.Replace(temp, file, backup); string replacedHash = Hash(backup); if (replacedHash != saved.Before) { saved.Before = replacedHash; AtomicText(ActiveJournal, json.Serialize(journal)); throw new Exception("A local file changed during replacement. Restoring its preserved edit: " + entry.Path); } } else File.Move(temp, file); verified.Remove(file); } finally { if (File.Exists(temp)) File.Delete(temp); }
+                            try { NoLinks(stage); File.Copy(Path.Combine(stage, entry.Hash), temp); if (Hash(temp) != entry.Hash) throw new Exception("Staged file integrity mismatch: " + entry.Path); saved.Attempted = true; AtomicText(ActiveJournal, json.Serialize(journal)); if (saved.Existed) { Directory.CreateDirectory(Path.GetDirectoryName(original)); File.Replace(temp, file, original); string replacedHash = Hash(original); if (replacedHash != saved.Before) { saved.Before = replacedHash; AtomicText(ActiveJournal, json.Serialize(journal)); throw new Exception("A local file changed during replacement. Restoring its preserved edit: " + entry.Path); } } else File.Move(temp, file); verified.Remove(file); } finally { if (File.Exists(temp)) File.Delete(temp); }
                             // With 200 or more files, progress is reported only every tenth file
                             // and on the last one.
                             if (changes.Count < 200 || part % 10 == 0 || part == changes.Count) Report("Applying " + part + " / " + changes.Count, entry.Path, 85 + (int)(part * 14L / changes.Count), false);
@@ -157,7 +157,7 @@ namespace MivaBex
                     }); failure = null; } catch (Exception caught) { failure = caught; }
                     // Rollback runs before the original exception is rethrown;
                     // ExceptionDispatchInfo keeps its stack trace.
-                    if (failure != null) { await Task.Run(Rollback); ExceptionDispatchInfo.Capture(failure).Throw(); }
+                    if (failure != null) { await Task.Run(Recover); ExceptionDispatchInfo.Capture(failure).Throw(); }
                 }
                 // After applying, every listed file is checked again, not only the changed ones,
                 // so a file edited meanwhile blocks the ready state.
@@ -175,6 +175,16 @@ namespace MivaBex
             catch (Exception failure) { Error(failure); }
             finally { busy = false; RefreshNativeControls(); if (view.CoreWebView2 != null) view.CoreWebView2.PostWebMessageAsJson(json.Serialize(new Serializable<bool>(true))); }
         }
+    }
+
+    /// <summary>
+    /// One value for the page, posted as {"Value": …}; Sync posts true when a check ends.
+    /// </summary>
+    public class Serializable<T>
+    {
+        public T Value;
+
+        public Serializable(T value) { Value = value; }
     }
 
     static class PublicKey

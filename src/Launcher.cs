@@ -269,33 +269,6 @@ namespace MivaBex
             };
         }
 
-        private async Task OpenEmbeddedAccountLegacy(string command, string route)
-        {
-            // Capture the session generation before the first await. LockAccount increments it, so
-            // any result that arrives after a sign-out is recognised as stale.
-            int mutationSession = sessionGeneration;
-            // Only one account action runs at a time, and none while signed out or busy.
-            if (!signedIn || busy || accountMutation) return;
-            accountMutation = true; RefreshNativeControls();
-            try {
-            if (!await NativeRuntime.AssertUnchangedAsync()) { WebNotice("Restart MU Beyond Launcher to continue."); return; }
-            var result = await SessionRequest(new Dictionary<string, string> { { "command", command } });
-            // A changed generation means the user locked or re-signed during the request. The
-            // result then belongs to an old session and is discarded.
-            if (mutationSession != sessionGeneration || result == null || !(bool)result["ok"]) { WebNotice("Session unavailable - restart MU Beyond Launcher"); return; }
-            string csrf = (string)result["csrf"];
-            if (command == "account") { claimCsrf = csrf; panelSnapshot = result; WebNotice("Secure account session ready"); OpenRealm(route); return; }
-            if (command == "switch_realm") { switchCsrf = csrf; }
-            if (command == "add_realm") { addCsrf = csrf; }
-            string directEndpoint = command == "claim" ? "secure-claim.php" : command == "switch_realm" ? "secure-switch.php" : "secure-add-realm.php";
-            string directPurpose = command == "claim" ? "claim" : command;
-            var directPost = new Dictionary<string, string> { { "csrf", csrf } };
-            if (command == "switch_realm" || command == "add_realm") directPost["realm"] = (string)((Dictionary<string,object>)result["panel"])["selectedRealm"];
-            object verified = await NativeSecureGate.VerifyAsync(json, new[] { NativeRuntime.Origin + directEndpoint }, new[] { new KeyValuePair<string,string>("pop:"+directPurpose, "allow-popups allow-same-origin allow-downloads") }, directEndpoint, directPost, true);
-            WebNotice("Session unavailable - restart MU Beyond Launcher");
-            } finally { if (mutationSession == sessionGeneration) accountMutation = false; RefreshNativeControls(); }
-        }
-
         private void LockAccount()
         {
             // Incrementing both generations invalidates every in-flight account and panel request.
@@ -306,7 +279,7 @@ namespace MivaBex
             view.Visible = false; loginPane.Visible = true; loginPane.BringToFront(); RefreshNativeControls();
         }
 
-        private async Task<Dictionary<string, object>> SessionRequest(Dictionary<string, string> fields = null)
+        private async Task<Dictionary<string, object>> AttestedSessionRequest(Dictionary<string, string> fields = null)
         {
             using (var form = new MultipartFormDataContent())
             {
@@ -357,15 +330,10 @@ namespace MivaBex
             panel.Controls.Add(submit);
             var notice = new Label { AutoSize = true, MaximumSize = new Size(300, 0), ForeColor = Color.FromArgb(197, 220, 233), Text = "Your game account unlocks your launcher.\nPasswords are never saved." };
             panel.Controls.Add(notice);
-            submit.Click += async (sender, args) => {
-                submit.Enabled = false; notice.Text = "Verifying your launcher..."; notice.ForeColor = Color.FromArgb(197, 220, 233);
-                // Success is judged by claimCsrf being set after sign-in. The password box is
-                // cleared on every outcome.
-                try { await SignInAsync(user.Text, pass.Text); if (claimCsrf != null) { pass.Clear(); panelSnapshot = sessionSnapshot; WebNotice("Signed in."); OpenRealm("launcher"); } else { pass.Clear(); notice.Text = "This realm cannot verify that account. Check with staff, then try again."; notice.ForeColor = Color.FromArgb(255, 207, 125); submit.Enabled = true; } }
-                catch (Exception error) { pass.Clear(); if (error is System.Net.WebException) notice.Text = "MU Beyond is unavailable. Check your connection and try again."; else if (error is OperationCanceledException || error is InvalidOperationException) notice.Text = "Could not reach the verified MU Beyond website. Check your connection, then try again."; else notice.Text = "Could not verify this MU Beyond launcher. Download it again from the official site."; notice.ForeColor = Color.FromArgb(255, 207, 125); submit.Enabled = true; }
-            };
+            var binding = new LoginBinding { name = user, password = pass, submit = submit, notice = notice, launcher = this };
+            submit.Click += binding.Submit;
             // Enter in the password box submits the form.
-            pass.KeyDown += (sender, args) => { if (args.KeyCode == Keys.Enter) submit.PerformClick(); };
+            pass.KeyDown += binding.SubmitOnEnter;
         }
 
         private void StandaloneText(string title, string text)
@@ -380,13 +348,13 @@ namespace MivaBex
         /// </summary>
         private void PublishPanel() { if (signedIn && panelSnapshot != null && view.CoreWebView2 != null) view.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { panel = panelSnapshot })); }
 
-        private async Task LoadPanel(string section)
+        private async Task AttestedLoadPanel(string section)
         {
             // Each refresh takes a new generation, so only the latest LoadPanel may publish. Older
             // responses return at the generation check below.
             int generation = ++panelGeneration;
             WebNotice("Refreshing MU Beyond account data...");
-            var result = await SessionRequest(new Dictionary<string, string> { { "command", section } });
+            var result = await AttestedSessionRequest(new Dictionary<string, string> { { "command", section } });
             // A newer LoadPanel or a LockAccount has superseded this request, so drop the
             // response.
             if (generation != panelGeneration) return;
@@ -395,6 +363,23 @@ namespace MivaBex
             // than at the top level.
             if (section == "switch_realm" || section == "add_realm") { var sensitive = (Dictionary<string, object>)result["panel"]; if (section == "switch_realm") switchCsrf = (string)sensitive["csrf"]; else addCsrf = (string)sensitive["csrf"]; }
             panelSnapshot = result; PublishPanel(); SelectNavigation(section);
+        }
+
+        /// <summary>
+        /// The realm address, HTTP client and executable fingerprint of the attested session
+        /// requests.
+        /// </summary>
+        private static class NativeRuntime
+        {
+            internal static string Origin;
+            internal static readonly HttpClient Client = new HttpClient();
+            internal static string CatalogFingerprint { get { return Hash(typeof(Launcher).Assembly.Location); } }
+        }
+
+        private static class NativeSecureGate
+        {
+            internal static bool Bool(Dictionary<string, object> values, string key) { object value; return values.TryGetValue(key, out value) && value is bool && (bool)value; }
+            internal static string Text(Dictionary<string, object> values, string key) { object value; return values.TryGetValue(key, out value) ? value as string : null; }
         }
     }
 }

@@ -16,6 +16,8 @@ namespace MivaBex
 		public string Hash;
 
 		public long Size;
+
+		public string Role;
 	}
 
 	public class Feed
@@ -65,6 +67,22 @@ namespace MivaBex
 		public string Client;
 
 		public long Revision;
+
+		public string Origin = "https://203.0.113.10/";
+
+		public string UpdateKey;
+
+		public int RepairCount;
+
+		public int Port;
+
+		public string Managed;
+
+		public string Manifest;
+
+		public string StandaloneUrl;
+
+		public bool Russian;
 	}
 
 	public class FileStamp
@@ -99,13 +117,13 @@ namespace MivaBex
 			return authority.Length > 0 && authority.IndexOfAny(new char[] { ':', '@', '%' }) < 0 && string.Equals(authority, uri.Host, StringComparison.OrdinalIgnoreCase);
 		}
 		public static bool IsRealmUri(string text) { Uri u; return SecureUri(text, out u) && u.Host == "203.0.113.10"; }
-		public static bool IsLocalResourceUri(string text) { Uri u; return SecureUri(text, out u) && u.Host == "launcher.game.example"; }
+		public static bool IsLocalResourceUri(string text) { Uri u; return SecureUri(text, out u) && u.Host == "launcher.mivabex.local"; }
 		/// <summary>
 		/// Index and account pages allow no query; the hero page needs exactly a character number
 		/// of 1 to 18 digits with no leading zero, then an account of 4 to 10 letters or digits, in
 		/// that order.
 		/// </summary>
-		public static bool IsLocalUiUri(string text) { Uri u; return SecureUri(text, out u) && u.Host == "launcher.game.example" && ((u.AbsolutePath == "/index.html" || u.AbsolutePath == "/account.html") && u.Query.Length == 0 || u.AbsolutePath == "/hero.html" && Regex.IsMatch(u.Query, "^\\?character=[1-9][0-9]{0,17}&account=[A-Za-z0-9]{4,10}$")); }
+		public static bool IsLocalUiUri(string text) { Uri u; return SecureUri(text, out u) && u.Host == "launcher.mivabex.local" && ((u.AbsolutePath == "/index.html" || u.AbsolutePath == "/account.html") && u.Query.Length == 0 || u.AbsolutePath == "/hero.html" && Regex.IsMatch(u.Query, "^\\?character=[1-9][0-9]{0,17}&account=[A-Za-z0-9]{4,10}$")); }
 		public static bool IsApprovedExternalUri(string text) { Uri u; return SecureUri(text, out u) && ExternalHosts.Contains(u.Host); }
 		/// <summary>
 		/// Payment hosts are the subset of ExternalHosts that excludes the docs and help sites.
@@ -124,6 +142,10 @@ namespace MivaBex
 		public bool Selected;
 
 		public bool Chrome;
+
+		public bool Secondary;
+
+		public bool SecondFace;
 
 		public FrostButton()
 		{

@@ -21,7 +21,7 @@ namespace MivaBex
 {
     public partial class Launcher : Form
     {
-        private const string Origin = "https://203.0.113.10/";
+        private string Origin { get { return state.Origin; } }
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 1024 * 1024 * 16 };
         private readonly string baseDir = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string local = Path.Combine(
@@ -217,6 +217,7 @@ namespace MivaBex
             // An unreadable or corrupt config falls back to defaults and does not stop the
             // launcher from starting.
             try { if (File.Exists(Config)) state = json.Deserialize<State>(File.ReadAllText(Config)) ?? new State(); } catch { state = new State(); }
+            NativeRuntime.Origin = state.Origin;
             // Searches the launcher folder and up to three parents for a client, identified by a
             // Data folder next to main.exe; a match overrides the saved path.
             var candidate=new DirectoryInfo(baseDir); for (int i=0;i<4 && candidate!=null;i++,candidate=candidate.Parent) if (Directory.Exists(Path.Combine(candidate.FullName,"Data")) && File.Exists(Path.Combine(candidate.FullName,"main.exe"))) { state.Client=candidate.FullName; break; }
