@@ -10,7 +10,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly TextBox shown = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        private readonly ListBox shown = new ListBox { Dock = DockStyle.Fill, HorizontalScrollbar = true };
         private readonly TextBox pageInput = new TextBox { Dock = DockStyle.Bottom };
 
         public WebView2()
@@ -39,7 +39,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             if (CoreWebView2 == null)
             {
-                CoreWebView2 = new CoreWebView2(environment ?? new CoreWebView2Environment(), text => shown.AppendText(text + Environment.NewLine));
+                CoreWebView2 = new CoreWebView2(environment ?? new CoreWebView2Environment(), text => shown.TopIndex = shown.Items.Add(text));
                 CoreWebView2.WebMessageReceived += (sender, args) => WebMessageReceived?.Invoke(this, args);
             }
             return Task.FromResult(true);
