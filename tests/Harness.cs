@@ -76,42 +76,48 @@ namespace MivaBex.Tests
             }
         }
 
+        /// <summary>One UI thread for every test: Mono's Windows Forms serves a single one per process.</summary>
+        private static readonly SynchronizationContext Ui = StartUi();
+
+        private static SynchronizationContext StartUi()
+        {
+            SynchronizationContext context = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(context = new WindowsFormsSynchronizationContext());
+                ready.Set();
+                Application.Run();
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return context;
+        }
+
         /// <summary>Starts the launcher, waits until its page is loaded and its first check is over, then runs body.</summary>
         public void Run(Func<Task> body)
         {
-            Exception failure = null;
-            var thread = new Thread(() =>
+            var done = new TaskCompletionSource<bool>();
+            Ui.Post(async state =>
             {
+                Exception failure = null;
                 try
                 {
-                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                     Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Work, "data"));
                     Launcher = new Launcher();
                     Launcher.Show();
-                    Pump(Started(body));
+                    await Until(() => View != null && View.Document != null && Field<System.Windows.Forms.Timer>("timer").Enabled && !Busy);
+                    await body();
                 }
                 catch (Exception e) { failure = e; }
-                finally
-                {
-                    try { Pump(Until(() => !Busy)); Launcher.Close(); Launcher.Dispose(); } catch (Exception e) { failure = failure ?? e; }
-                }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
-        }
-
-        private async Task Started(Func<Task> body)
-        {
-            await Until(() => View != null && View.Document != null && Field<System.Windows.Forms.Timer>("timer").Enabled && !Busy);
-            await body();
-        }
-
-        private static void Pump(Task task)
-        {
-            while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(2); }
-            task.GetAwaiter().GetResult();
+                try { await Until(() => !Busy); Launcher.Close(); Launcher.Dispose(); }
+                catch (Exception e) { failure = failure ?? e; }
+                if (failure == null) done.SetResult(true); else done.SetException(failure);
+            }, null);
+            try { if (!done.Task.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("The test did not end in time."); }
+            catch (AggregateException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
         }
 
         public static async Task Until(Func<bool> condition, int seconds = 30)

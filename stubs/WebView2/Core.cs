@@ -198,6 +198,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, starting);
             if (starting.Cancel) return;
             Source = uri;
+            Document = null;
             if (record) history.Add(uri);
             show(uri);
             await Task.Yield();
