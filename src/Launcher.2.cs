@@ -30,7 +30,7 @@ public partial class Launcher : Form {
         if (!Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out uri)
             || uri.Host != "launcher.mivabex.local" || uri.Scheme != "https"
             || e.Request.Method != "GET") return;
-        if (uri.AbsolutePath == "/api/appearance.php" || uri.AbsolutePath.StartsWith("/templates/mivabex/roster-models/", StringComparison.Ordinal)) { HandleHeroResource(sender, e); return; }
+        if (uri.AbsolutePath == "/api/appearance.php" || uri.AbsolutePath.StartsWith("/templates/mivabex/roster-models/", StringComparison.Ordinal)) { RosterModel_WebResourceRequested(sender, e); return; }
         try {
             string relative = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/');
             // Names are limited to a fixed character set and "." or ".." segments are refused

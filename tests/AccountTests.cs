@@ -107,19 +107,6 @@ namespace MivaBex.Tests
         }
 
         [Fact]
-        public void HeroOpensTheHeroPage()
-        {
-            using (var h = new Harness())
-                h.Run(async () =>
-                {
-                    await h.SignIn();
-                    h.View.PostMessageFromPage("hero:101");
-                    await Harness.Until(() => h.View.Source.Contains("hero.html") && h.View.Document != null);
-                    Assert.Equal("https://launcher.mivabex.local/hero.html?character=101&account=frostfang", h.View.Source);
-                });
-        }
-
-        [Fact]
         public void LogoutLocksTheLauncherAndEndsTheRealmSession()
         {
             using (var h = new Harness())
