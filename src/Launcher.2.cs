@@ -98,7 +98,7 @@ public partial class Launcher : Form {
             string key = i > 0 ? line.Substring(0, i).Trim() : "";
             string nextValue;
             if (remaining.TryGetValue(key, out nextValue)) { lines.Add(key + separator + nextValue); remaining.Remove(key); }
-            else if (!changes.ContainsKey(key)) lines.Add(line);
+            else if (!changes.Keys.Contains(key, StringComparer.OrdinalIgnoreCase)) lines.Add(line);
         }
         while (lines.Count > 0 && lines[lines.Count - 1] == "") lines.RemoveAt(lines.Count - 1);
         foreach (var item in remaining) lines.Add(item.Key + separator + item.Value);
