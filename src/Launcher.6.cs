@@ -126,7 +126,7 @@ namespace MivaBex
                         journal.Changes.Add(saved);
                     }
                     // The journal is saved before the first replacement so a restart finds it and
-                    // restores through RestoreJournal.
+                    // restores through Recover.
                     AtomicText(ActiveJournal, json.Serialize(journal));
                     Exception failure; try { await Task.Run(() =>
                     {
@@ -143,7 +143,7 @@ namespace MivaBex
                             if (!saved.Existed && File.Exists(file)) throw new Exception("New local file appeared during update.");
                             string temp = file + ".mivabex-new-" + Guid.NewGuid().ToString("N");
                             // Attempted and the journal are written before the swap, so a crash
-                            // mid-replace leaves enough on disk for RestoreJournal or Rollback to
+                            // mid-replace leaves enough on disk for Recover to
                             // undo it. If File.Replace moved out a different file than scanned,
                             // the journal is rewritten with that backup's real hash before
                             // failing, so rollback restores what was actually there.

@@ -36,15 +36,16 @@ namespace MivaBex.Tests
         }
 
         [Fact]
-        public void AChangedFileIsRepairedAndItsEditKept()
+        public void TheMinuteTimerRepairsAChangedFileAndKeepsItsEdit()
         {
             using (var h = new Harness())
                 h.Run(async () =>
                 {
                     string file = Path.Combine(h.Client, "Data", "Patch", "file-7.txt");
                     File.WriteAllText(file, "edited by hand");
-                    h.View.PostMessageFromPage("update");
+                    h.Field<System.Windows.Forms.Timer>("timer").Interval = 50;
                     await Harness.Until(() => h.Status == "Checking game files");
+                    h.Field<System.Windows.Forms.Timer>("timer").Stop();
                     await Harness.Until(() => !h.Busy);
                     Assert.Equal("Ready to play", h.Status);
                     Assert.Equal("MivaBex patch file 7", File.ReadAllText(file));
