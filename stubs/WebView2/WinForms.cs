@@ -10,7 +10,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly ListBox shown = new ListBox { Dock = DockStyle.Fill, HorizontalScrollbar = true };
+        private readonly ListBox shown = new ListBox { IntegralHeight = false, HorizontalScrollbar = true, BackColor = System.Drawing.Color.White, ForeColor = System.Drawing.Color.Black, Dock = DockStyle.Fill };
         private readonly TextBox pageInput = new TextBox { Dock = DockStyle.Bottom };
 
         public WebView2()
