@@ -58,8 +58,6 @@ namespace MivaBex.Tests
 
         public T Field<T>(string name) { return (T)typeof(Launcher).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Launcher); }
 
-        public void SetField(string name, object value) { typeof(Launcher).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Launcher, value); }
-
         public object Call(string name, params object[] args)
         {
             try { return typeof(Launcher).GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).Invoke(Launcher, args); }
