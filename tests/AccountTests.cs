@@ -27,6 +27,10 @@ namespace MivaBex.Tests
                     Assert.Equal("account", h.Panel["section"]);
                     Assert.Equal("Your realm", h.Panel["title"]);
                     Assert.Contains(Items(h.Panel, "rows"), row => (string)row["label"] == "Active game account" && (string)row["value"] == "frostfang");
+                    int posted = h.View.PostedMessages.Count;
+                    h.View.PostMessageFromPage("panelready:");
+                    Assert.Equal(posted + 1, h.View.PostedMessages.Count);
+                    Assert.Equal("Your realm", h.Panel["title"]);
                 });
         }
 
