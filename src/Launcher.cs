@@ -153,7 +153,7 @@ namespace MivaBex
             var expanded = initiallyOpen;
             // The expanded height is the 36 px header plus 42 px per item. For example, 4 items
             // give 36 + 4 × 42 = 204.
-            int target = initiallyOpen ? 36 + items.Length * 42 : 36;
+            int target = 36 + items.Length * 42;
             var slide = new System.Windows.Forms.Timer { Interval = 16 };
             // Reveal only ever expands the group. SelectNavigation uses it to show the group that
             // holds the selected command.

@@ -56,12 +56,21 @@ namespace MivaBex.Tests
                 h.Run(async () =>
                 {
                     await h.SignIn();
+                    // A closed group opens to its 36 px header plus 42 px per item when its header is clicked.
+                    var navigation = h.Field<Dictionary<string, FrostButton>>("navigation");
+                    Control group = navigation["rewards"].Parent;
+                    Assert.Equal(36, group.Height);
+                    ((FrostButton)group.Controls[0]).PerformClick();
+                    await Harness.Until(() => group.Height == 36 + 4 * 42, 5);
+                    Assert.True(navigation["rewards"].Bottom <= group.Height);
+                    navigation["rewards"].PerformClick();
+                    await Harness.Until(() => h.Panel != null && (string)h.Panel["section"] == "rewards" && !h.Panel.ContainsKey("empty"));
                     foreach (string section in new[] { "account", "gameaccounts", "characters", "store", "adventure", "rewards", "treasure", "donatequests", "systems", "guides", "rankings" })
                     {
-                        h.Field<Dictionary<string, FrostButton>>("navigation")[section].PerformClick();
+                        navigation[section].PerformClick();
                         await Harness.Until(() => h.Panel != null && (string)h.Panel["section"] == section && !h.Panel.ContainsKey("empty"));
                         Assert.False(h.Panel.ContainsKey("error"), section);
-                        Assert.True(h.Field<Dictionary<string, FrostButton>>("navigation")[section].Selected);
+                        Assert.True(navigation[section].Selected);
                     }
                     h.View.PostMessageFromPage("rankings");
                     await Harness.Until(() => (string)h.Panel["title"] == "Rankings");
