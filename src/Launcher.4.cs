@@ -141,7 +141,7 @@ namespace MivaBex
                 if (!signedIn || generation != sessionGeneration || panel != panelGeneration) return;
                 using (HttpResponseMessage response = await sessionHttp.GetAsync(Origin + "api/launcher-data.php?section=" + Uri.EscapeDataString(section)))
                 {
-                    if (response.StatusCode == HttpStatusCode.Unauthorized) { LockAccount(); return; }
+                    if (response.StatusCode == HttpStatusCode.Unauthorized) { if (generation == sessionGeneration) LockAccount(); return; }
                     string text = await response.Content.ReadAsStringAsync(); if (text.Length > 524288) throw new Exception("Account response unavailable.");
                     Dictionary<string, object> result = json.Deserialize<Dictionary<string, object>>(text);
                     // This is checked again after the network round trip; a lock or section change
