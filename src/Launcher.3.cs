@@ -238,10 +238,10 @@ namespace MivaBex
                 catch (Exception) { /* Page may still be loading. */ }
                 await Task.Delay(100);
             }
-            if (!IsDisposed && result == null) WebNotice("This section could not be proven. Use REFRESH or choose another section.");
-            // The view stays hidden unless a pane result was found and confirmed. A fast success
-            // on the first check alone leaves result null, so the view is hidden.
-            if (!IsDisposed) accountView.Visible = result != null && confirmed;
+            if (!IsDisposed && result == null && !confirmed) WebNotice("This section could not be proven. Use REFRESH or choose another section.");
+            // The view is shown when the page showed loaded content, or when a pane result was
+            // found and confirmed.
+            if (!IsDisposed) accountView.Visible = confirmed;
         }
 
         private const int SidebarWidth = 162;
