@@ -275,7 +275,7 @@ public partial class Launcher : Form {
                 repaired = true;
                 state.RepairCount++;
                 SaveState();
-                AtomicText(Path.Combine(baseDir, "client.txt"), state.Client);
+                AtomicText(Path.Combine(baseDir, "client.txt"), state.Client ?? "");
                 await Task.Delay(350);
                 view.CoreWebView2.Reload();
                 return;
@@ -285,7 +285,7 @@ public partial class Launcher : Form {
             if (m.IsSuccess) ready = true;
             try { Trace(m.IsSuccess ? "Ready" : "Web error " + m.WebErrorStatus); PostPanel(m.IsSuccess ? js(new { done = true, port = state.Port }) : js(new { error = (m.WebErrorStatus == CoreWebView2WebErrorStatus.CannotConnect || m.WebErrorStatus == CoreWebView2WebErrorStatus.ConnectionAborted || m.WebErrorStatus == CoreWebView2WebErrorStatus.ConnectionReset) ? "The website is still closing. Reopen in a few seconds." : "Web page error: " + m.WebErrorStatus })); } catch { }
         };
-        view.CoreWebView2.Navigate("https://launcher.mivabex.local/");
+        view.CoreWebView2.Navigate("https://launcher.mivabex.local/account.html");
         }
     }
 
