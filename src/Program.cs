@@ -230,7 +230,7 @@ namespace MivaBex
             BuildFrostChrome();
             Shown += async (s, e) =>
             {
-                WindowState=FormWindowState.Maximized;
+                WindowState=FormWindowState.Normal;
                 ShapeFrostWindow();
                 await RefreshStatus();
                 timer.Start();
