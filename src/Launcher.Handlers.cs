@@ -105,12 +105,12 @@ namespace MivaBex
             await Initialize();
         }
 
-        async void Button(object s, EventArgs e)
+        async void SyncClick(object s, EventArgs e)
         {
             if (!busy) await Sync(false);
         }
 
-        void Closing(object s, FormClosingEventArgs e)
+        void LauncherClosing(object s, FormClosingEventArgs e)
         {
             // Closing during a file operation is refused, so a write is never cut off without its
             // journal being completed.
