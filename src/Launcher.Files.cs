@@ -245,7 +245,7 @@ public partial class Launcher : Form {
 
     private void PostPanel(string message) { view.CoreWebView2.PostWebMessageAsJson(message); }
 
-    private string js(object value) { return json.Serialize(value); }
+    private string ToJson(object value) { return json.Serialize(value); }
 
     /// <summary>
     /// Removes stage folders left behind by SyncStaged.
@@ -283,7 +283,7 @@ public partial class Launcher : Form {
             // ready is set only on success. On a failed load the page still receives an error
             // message.
             if (m.IsSuccess) ready = true;
-            try { Trace(m.IsSuccess ? "Ready" : "Web error " + m.WebErrorStatus); PostPanel(m.IsSuccess ? js(new { done = true, port = state.Port }) : js(new { error = (m.WebErrorStatus == CoreWebView2WebErrorStatus.CannotConnect || m.WebErrorStatus == CoreWebView2WebErrorStatus.ConnectionAborted || m.WebErrorStatus == CoreWebView2WebErrorStatus.ConnectionReset) ? "The website is still closing. Reopen in a few seconds." : "Web page error: " + m.WebErrorStatus })); } catch { }
+            try { Trace(m.IsSuccess ? "Ready" : "Web error " + m.WebErrorStatus); PostPanel(m.IsSuccess ? ToJson(new { done = true, port = state.Port }) : ToJson(new { error = (m.WebErrorStatus == CoreWebView2WebErrorStatus.CannotConnect || m.WebErrorStatus == CoreWebView2WebErrorStatus.ConnectionAborted || m.WebErrorStatus == CoreWebView2WebErrorStatus.ConnectionReset) ? "The website is still closing. Reopen in a few seconds." : "Web page error: " + m.WebErrorStatus })); } catch { }
         };
         view.CoreWebView2.Navigate("https://launcher.mivabex.local/account.html");
         }
