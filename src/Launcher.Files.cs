@@ -499,7 +499,6 @@ public partial class Launcher : Form {
         // An old stage folder for the same revision is deleted so that leftover files from an
         // interrupted run can never be committed.
         string stage = Path.Combine(local, "stage-" + feed.Revision); if (Directory.Exists(stage)) Directory.Delete(stage, true); Directory.CreateDirectory(stage);
-        string journalPath = Path.Combine(local, "transaction.json");
         string backup = Path.Combine(baseDir, "backups", DateTime.UtcNow.ToString("yyyyMMdd-HHmmss"));
         // Lists the paths that are missing or whose cached stamp differs from the manifest.
         // Entries with the role "state-binding" are left out. Only files already in the verified
@@ -511,7 +510,7 @@ public partial class Launcher : Form {
         string managed = string.Join("\n", feed.Files.Where(a => Path.IsPathRooted(a.Path)).Select(a => a.Path).ToArray());
         // The journal is written atomically before staging begins, so a crash during downloads
         // still leaves a record of the stage, backup and changed paths.
-        AtomicText(journalPath, json.Serialize(new { stage, client = state.Client, backup, changes = changedPaths.Split(new[]{'\n'}, StringSplitOptions.RemoveEmptyEntries), managed = managed.Split(new[]{'\n'}, StringSplitOptions.RemoveEmptyEntries) }));
+        AtomicText(ActiveJournal, json.Serialize(new { stage, client = state.Client, backup, changes = changedPaths.Split(new[]{'\n'}, StringSplitOptions.RemoveEmptyEntries), managed = managed.Split(new[]{'\n'}, StringSplitOptions.RemoveEmptyEntries) }));
         foreach (var entry in feed.Files) {
             // Progress runs from 10 up to just under 45 across the file list. For 200 files, entry
             // 100 reports 10 + 99 × 35 / 200, which is 27 in integer division.

@@ -72,7 +72,7 @@ namespace MivaBex
                 Report("Checking the realm", "Reading the signed update list from the shared VPS.", 0, false);
                 // The ticks query parameter makes each request unique so a cached list is not
                 // reused; the response is capped at 16 MB.
-                byte[] signed = await Fetch("patch/latest.json?t=" + DateTime.UtcNow.Ticks, 16 * 1024 * 1024);
+                byte[] signed = await Fetch(UpdateUrl + "?t=" + DateTime.UtcNow.Ticks, Updater.MaximumManifestSize);
                 Feed feed = DecodeFeed(signed);
                 if (loggedRevision != feed.Revision) { Trace("Manifest signature verified; revision=" + feed.Revision + "; files=" + feed.Files.Length); loggedRevision = feed.Revision; }
                 if (Developer) { current = feed; ready = true; ReadyTrace("Developer client protected", feed.Revision); Report("Developer client", "Your existing Shared Client Launcher publishes and merges edits. Public revision " + feed.Revision + " is available.", 100, true); return; }

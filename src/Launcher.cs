@@ -22,7 +22,7 @@ namespace MivaBex
             DoubleBuffered = true;
             var grid = new TableLayoutPanel { Dock = DockStyle.None, ColumnCount = 2, RowCount = 2, Margin = Padding.Empty, Padding = Padding.Empty, BackColor = BackColor };
             shellGrid = grid;
-            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 162));
+            grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, SidebarWidth));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 100));
