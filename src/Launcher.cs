@@ -73,18 +73,18 @@ namespace MivaBex
             accountView.Dock = DockStyle.Fill;
             accountView.Margin = Padding.Empty;
             accountHost.Controls.Add(accountView, 0, 1);
-            var nativeRailB = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Margin = Padding.Empty, BackColor = Color.FromArgb(7, 26, 42), Padding = new Padding(8) };
-            nativeRailB.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 165));
-            nativeRailB.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            nativeRailB.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            accountHost.Controls.Add(nativeRailB, 0, 0);
+            var nativeToolbar = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Margin = Padding.Empty, BackColor = Color.FromArgb(7, 26, 42), Padding = new Padding(8) };
+            nativeToolbar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 165));
+            nativeToolbar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            nativeToolbar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            accountHost.Controls.Add(nativeToolbar, 0, 0);
             var leftTools = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
-            nativeRailB.Controls.Add(leftTools, 0, 0);
+            nativeToolbar.Controls.Add(leftTools, 0, 0);
             leftTools.Controls.Add(ButtonFor("‹", 38, () => { if (accountInitialized && accountView.CoreWebView2.CanGoBack) accountView.CoreWebView2.GoBack(); }));
             leftTools.Controls.Add(ButtonFor("↻", 34, () => { if (accountInitialized) accountView.Reload(); }));
             leftTools.Controls.Add(ButtonFor("HOME", 65, ShowLauncher));
             var rightTools = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Margin = Padding.Empty };
-            nativeRailB.Controls.Add(rightTools, 2, 0);
+            nativeToolbar.Controls.Add(rightTools, 2, 0);
             var browserOut = ButtonFor("BROWSER ↗", 92, OpenRealmInBrowser);
             rightTools.Controls.Add(browserOut);
             paymentContinue.Text = "CONTINUE PAYMENT ↗"; paymentContinue.Width = 190; paymentContinue.Height = 34;
@@ -96,7 +96,7 @@ namespace MivaBex
             rightTools.Controls.Add(paymentContinue);
             webStatus.Dock = DockStyle.Fill; webStatus.Text = "MU BEYOND"; webStatus.ForeColor = Color.FromArgb(157, 204, 224);
             webStatus.Font = new Font("Segoe UI", 8F, FontStyle.Bold); webStatus.TextAlign = ContentAlignment.MiddleCenter; webStatus.AutoEllipsis = true;
-            nativeRailB.Controls.Add(webStatus, 1, 0);
+            nativeToolbar.Controls.Add(webStatus, 1, 0);
 
             var bottom = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, Margin = Padding.Empty, Padding = new Padding(18, 12, 18, 12), BackColor = Color.FromArgb(5, 21, 35) };
             bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
