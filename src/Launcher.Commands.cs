@@ -99,7 +99,7 @@ public partial class Launcher : Form
 
         if (command.StartsWith("switch:", StringComparison.Ordinal) || command.StartsWith("addaccount:", StringComparison.Ordinal) || command.StartsWith("panelready:", StringComparison.Ordinal) || command.StartsWith("logout:", StringComparison.Ordinal) || command.StartsWith("claim:", StringComparison.Ordinal) || command.StartsWith("hero:", StringComparison.Ordinal))
         {
-            await AccountCommand_WebMessageReceived(command);
+            await AccountCommand(command);
             return;
         }
 
